@@ -1,0 +1,7 @@
+using Neon.Core.Utils;
+using Neon.Debug;
+
+namespace Neon.Core.Client
+{
+    public delegate void ReconnectHandler();
+}

@@ -1,0 +1,7 @@
+namespace Neon.Core.Utils
+{
+    public interface IPoolable
+    {
+        void Reset();
+    }
+}
