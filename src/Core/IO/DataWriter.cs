@@ -863,7 +863,7 @@ namespace Neon.Core.IO
         /// <param name="lowValue">The low value of the range</param>
         /// <param name="highValue">The high value of the range</param>
         /// <returns>The number of bits necessary to store the range</returns>        
-        private byte numBitsNeeded(long lowValue, long highValue)
+        internal static byte numBitsNeeded(long lowValue, long highValue)
         {
             // floor(log2(span)) + 1 is the bit length of the span: 255 needs 8 bits, 256 needs 9
             // and a span of 1 needs 1. A span of 0 would take the log of zero, which callers avoid
