@@ -1,6 +1,7 @@
 using NetcodeIO.NET;
 using Neon.Core.Entities;
 using Neon.Core.IO;
+using Neon.Core.Messages;
 using Neon.Core.Snapshot;
 using Neon.Core.Utils;
 using Neon.Debug;
@@ -178,12 +179,12 @@ namespace Neon.Core.Server
 
             _logger = new ConsoleLogger();
 
-            DefineMessageName((ushort)BuiltInMessageTypes.SnapshotAck, "Snapshot Ack");
-            DefineMessageName((ushort)BuiltInMessageTypes.ClientApproved, "ClientApproved");
-            DefineMessageName((ushort)BuiltInMessageTypes.ClientJoinedRoom, "ClientJoinedRoom");
-            DefineMessageName((ushort)BuiltInMessageTypes.ClientLeftRoom, "ClientLeftRoom");
-            DefineMessageName((ushort)BuiltInMessageTypes.Ping, "Ping");
-            DefineMessageName((ushort)BuiltInMessageTypes.Snapshot, "Snapshot");
+            DefineMessageName((ushort)BuiltinMessageTypes.AckSnapshot, "Snapshot Ack");
+            DefineMessageName((ushort)BuiltinMessageTypes.ClientApproved, "ClientApproved");
+            DefineMessageName((ushort)BuiltinMessageTypes.ClientJoinedRoom, "ClientJoinedRoom");
+            DefineMessageName((ushort)BuiltinMessageTypes.ClientLeftRoom, "ClientLeftRoom");
+            DefineMessageName((ushort)BuiltinMessageTypes.Ping, "Ping");
+            DefineMessageName((ushort)BuiltinMessageTypes.WorldSnapshot, "Snapshot");
         }
 
         /// <summary>
@@ -439,6 +440,10 @@ namespace Neon.Core.Server
             client.ClientID = (uint)remoteClient.ClientID;
             client.EndpointSim = new EndpointSimulator();
             client.EndpointSim.Enabled = true;
+            client.EndpointSim.BaseLatency = _endpointSimulator.BaseLatency;
+            client.EndpointSim.PingJitter = _endpointSimulator.PingJitter;
+            client.EndpointSim.PacketLoss = _endpointSimulator.PacketLoss;
+            client.EndpointSim.PacketDuplication = _endpointSimulator.PacketDuplication;
 
             ServerClientApproval approval = new ServerClientApproval(client, (int)remoteClient.ClientIndex);
 
@@ -566,7 +571,7 @@ namespace Neon.Core.Server
             }
 
             // Let the client know its ID
-            DataWriter writer = BeginMessage((ushort)BuiltInMessageTypes.ClientApproved);
+            DataWriter writer = BeginMessage((ushort)BuiltinMessageTypes.ClientApproved);
             writer.WriteUInt32(client.ClientID);
             EndMessage(client, writer, QoSChannel.Reliable);
 

@@ -7,6 +7,7 @@ using System.Threading;
 using Neon.Core;
 using Neon.Core.Entities;
 using Neon.Core.IO;
+using Neon.Core.Messages;
 using Neon.Core.Server;
 using Neon.Core.Server.CommandSystem;
 using Neon.Core.Snapshot;
@@ -249,8 +250,8 @@ namespace Neon.Core.Server
             this._parentServer = server;
             this._clients = new ExposableList<IServerClient>();
 
-            AddMessageListener((ushort)BaseMessage.SnapshotAck, HandleSnapshotAck);
-            AddMessageListener((ushort)BaseMessage.Ping, HandlePing);
+            AddMessageListener((ushort)BuiltinMessageTypes.AckSnapshot, HandleSnapshotAck);
+            AddMessageListener((ushort)BuiltinMessageTypes.Ping, HandlePing);
 
             // Call room started event
             OnRoomStarted();
@@ -557,14 +558,14 @@ namespace Neon.Core.Server
                     snapshot.GetCreatedEntities(client.LastAckedSnapshot, this._tempCreateList);
                     for (int i = 0; i < this._tempCreateList.Count; i++)
                     {
-                        INetworkedEntity entity = this.FindByNetworkID(this._tempCreateList[i]._entityID);
+                        INetworkedEntity createdEntity = this.FindByNetworkID(this._tempCreateList[i]._entityID);
 
                         // Remove from queue (first clear since otherwise, the entity would already exist
                         // in the client snapshot and nothing would be delta-serialized
-                        client.RemoveEntityFromQueue(entity);
+                        client.RemoveEntityFromQueue(createdEntity);
 
                         // Push to queue with IsNonAck = true
-                        client.PushEntityOntoQueue(entity, true);
+                        client.PushEntityOntoQueue(createdEntity, true);
                     }
                 }
 
@@ -597,7 +598,7 @@ namespace Neon.Core.Server
                     if (!snapshot.FindInfoByNetworkID(entity.NetworkID).HasValue)
                         continue;
 
-                    client.PushEntityOntoQueue(entity);
+                    client.PushEntityOntoQueue(entity, false);
 
                     // Check relevancy
                     if (client != null && !entity.IsRelevantTo(client))
@@ -658,7 +659,7 @@ namespace Neon.Core.Server
         }
         private void SendSnapshot(WorldSnapshot snapshot, IServerClient client, bool delta)
         {
-            DataWriter writer = this.BeginMessage((ushort)BaseMessage.Snapshot);
+            DataWriter writer = this.BeginMessage((ushort)BuiltinMessageTypes.WorldSnapshot);
 
             WorldSnapshot last = client.LastAckedSnapshot;
             if (last == null)
@@ -693,7 +694,7 @@ namespace Neon.Core.Server
             double rtt = (DateTimeEx.GetTotalSeconds(DateTime.UtcNow) - T0);
             sender.RTT = (float)(rtt * 1000.0);
 
-            DataWriter writer = this.BeginMessage((ushort)BaseMessage.Pong);
+            DataWriter writer = this.BeginMessage((ushort)BuiltinMessageTypes.Pong);
             writer.WriteDouble(T1);
 
             this.EndMessage(sender, writer, QoSChannel.Unreliable);
@@ -812,7 +813,7 @@ namespace Neon.Core.Server
 
                     if (keepAliveDifference >= 1.0)
                     {
-                        DataWriter writer = this.BeginMessage((ushort)BaseMessage.Ping);
+                        DataWriter writer = this.BeginMessage((ushort)BuiltinMessageTypes.Ping);
                         writer.WriteDouble(DateTimeEx.GetTotalSeconds(DateTime.UtcNow));
 
                         this.EndMessage(writer, QoSChannel.Unreliable);
@@ -875,7 +876,7 @@ namespace Neon.Core.Server
                 client.PushEntityOntoQueue(this._networkedEntities[i], true);
             }
 
-            DataWriter writer = this._parentServer.BeginMessage((ushort)BaseMessage.Accept);
+            DataWriter writer = this._parentServer.BeginMessage((ushort)BuiltinMessageTypes.ClientJoinedRoom);
 
             // Push timestamp onto client
             writer.WriteSingle((float)this._roomTime);
@@ -898,7 +899,7 @@ namespace Neon.Core.Server
             this.OnClientLeft(client);
 
             // Send disconnect message
-            DataWriter writer = this._parentServer.BeginMessage((ushort)BaseMessage.Disconnect);
+            DataWriter writer = this._parentServer.BeginMessage((ushort)BuiltinMessageTypes.ClientLeftRoom);
             this._parentServer.EndMessage(client, writer, QoSChannel.Reliable);
         }
 
