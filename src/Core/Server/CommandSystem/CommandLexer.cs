@@ -49,6 +49,8 @@ namespace Neon.Core.Server.CommandSystem
 
                 if (!inString)
                 {
+                    if (char.IsWhiteSpace(character) && this._tokenSize == 0)
+                        continue;
                     if (char.IsWhiteSpace(character) && this._tokenSize > 0)
                     {
                         outputTokens.Add(new string(this._tokenBuffer, 0, this._tokenSize));
