@@ -1,0 +1,271 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Threading;
+using NetcodeIO.NET;
+using Neon.Core;
+using Neon.Core.Client;
+using Neon.Core.Entities;
+using Neon.Core.GameEngine;
+using Neon.Core.IO;
+using Neon.Core.Server;
+using Neon.Core.Server.CommandSystem;
+using Neon.Core.Snapshot;
+using Neon.Debug;
+using Neon.Example;
+using Xunit;
+
+namespace Neon.Tests
+{
+    // The jobs the routines of src/Debug/Tests.cs do not reach, through a server, room and client joined as the example joins them.
+    public class JobTests
+    {
+        static readonly byte[] Key = new byte[32];
+
+        static bool WaitFor(Func<bool> condition, double seconds = 5)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition() && sw.Elapsed.TotalSeconds < seconds)
+                Thread.Sleep(10);
+            return condition();
+        }
+
+        static GameServer StartServer<TRoom>(out TRoom room, string outputFile = null) where TRoom : ServerRoomBase, new()
+        {
+            var server = new GameServer(4, "127.0.0.1", 0, 1, Key);
+            server.EntityTable.RegisterEntityTemplate(new Ball());
+            room = server.AddRoom<TRoom>(30, null, outputFile);
+            TRoom joined = room;
+            server.OnClientConnected += client => joined.AddClient(client);
+            server.Start();
+            room.Start();
+            return server;
+        }
+
+        static GameClient Connect(GameServer server, byte[] key = null)
+        {
+            var client = new GameClient(true, new ConsoleLogger());
+            client.EntityTable.RegisterEntityTemplate(new Ball());
+            client.Connect(new TokenFactory(1, key ?? Key).GenerateConnectToken(
+                new[] { new IPEndPoint(IPAddress.Loopback, server.Port) }, 30, 1, 7, 0, new byte[256]));
+            return client;
+        }
+
+        [Fact]
+        public void RoomJoinReplicatesEntityAndLeaveDespawnsIt()
+        {
+            var server = StartServer(out BallRoom room);
+            var client = Connect(server);
+            Ball ball = null;
+            float firstX = 0, lastX = 0;
+            bool joined = false, left = false, despawned = false;
+            client.OnJoinedRoom += (state, reader) => joined = true;
+            client.OnPostEntitySpawned += e => { ball = (Ball)e; firstX = ball.X; };
+            client.OnEntitySnapshotReceived += e => lastX = ((Ball)e).X;
+            client.OnLeftRoom += () => left = true;
+            client.OnEntityDespawned += e => despawned = e == ball;
+            try
+            {
+                Assert.True(WaitFor(() => joined && ball != null && lastX > firstX + 0.2f), "no join or no snapshot updates");
+                Assert.Equal(1u, ball.NetworkID.Value);
+                room.RemoveClient(server.RemoteClients[0]);
+                Assert.True(WaitFor(() => left && despawned), "leaving the room did not despawn the entity");
+            }
+            finally { client.Disconnect(); server.Stop(); }
+        }
+
+        [Fact]
+        public void PingMeasuresRoundTripOnBothSides()
+        {
+            var server = StartServer(out BallRoom room);
+            var client = Connect(server);
+            try
+            {
+                Assert.True(WaitFor(() => client.RTT > 0 && server.RemoteClients.Count == 1 && server.RemoteClients[0].RTT > 0));
+                Assert.True(client.RTT < 1000);
+            }
+            finally { client.Disconnect(); server.Stop(); }
+        }
+
+        [Fact]
+        public void ForeignTokenFailsToConnect()
+        {
+            var server = StartServer(out BallRoom room);
+            var wrongKey = new byte[32];
+            wrongKey[0] = 1;
+            var client = Connect(server, wrongKey);
+            ConnectionStatus? failed = null;
+            client.OnConnectionFailed += (status, message) => failed = status;
+            try
+            {
+                Assert.True(WaitFor(() => failed.HasValue));
+                Assert.Equal(ConnectionStatus.TimedOut, client.Status);
+                Assert.Empty(server.RemoteClients);
+            }
+            finally { server.Stop(); }
+        }
+
+        [Fact]
+        public void RecordedSnapshotsLoadBack()
+        {
+            string file = Path.GetTempFileName();
+            var server = StartServer(out BallRoom room, file);
+            Thread.Sleep(500);
+            server.Stop();
+
+            var buffer = new SerializableSnapshotBuffer();
+            var table = new EntityTable();
+            table.RegisterEntityTemplate(new Ball());
+            using (var stream = File.OpenRead(file))
+                buffer.Load(stream, table);
+            File.Delete(file);
+
+            Assert.True(buffer.SnapshotCount > 5);
+            WorldSnapshot last = buffer.FindRelative(0);
+            Assert.Single(last.EntityList);
+            Assert.True(((BallState)last.States[0]._state).X > ((BallState)buffer.FindRelative(buffer.SnapshotCount - 1).States[0]._state).X);
+        }
+
+        public sealed class RewindRoom : ServerRoomBase
+        {
+            public Ball Ball;
+            public float Before, Rewound;
+            int _ticks;
+
+            public override void OnRoomStarted()
+            {
+                Ball = Server.EntityTable.Instantiate<Ball>(0);
+                Spawn(Ball);
+            }
+
+            public override void OnTick(float dt)
+            {
+                Ball.X += 1;
+                if (++_ticks == 20)
+                {
+                    Before = Ball.X;
+                    RewindState(10);
+                    Rewound = Ball.X;
+                }
+            }
+        }
+
+        [Fact]
+        public void RoomRewindRestoresEarlierState()
+        {
+            var server = StartServer(out RewindRoom room);
+            try
+            {
+                Assert.True(WaitFor(() => room.Before > 0));
+                // The newest snapshot is the previous tick's, so ten back is eleven ticks before now.
+                Assert.Equal(room.Before - 11, room.Rewound);
+            }
+            finally { server.Stop(); }
+        }
+
+        [Fact]
+        public void RoomCommandsAreLexedAndDispatched()
+        {
+            var tokens = new List<string>();
+            new CommandLexer().Tokenize("  /say \"hello world\"now 2", tokens);
+            Assert.Equal(new[] { "say", "hello world", "now", "2" }, tokens);
+
+            var server = StartServer(out BallRoom room);
+            try
+            {
+                List<string> received = null;
+                room.AddCommandListener("roll", args => received = args);
+                Assert.False(room.IsCommand("roll 2"));
+                Assert.Throws<InvalidOperationException>(() => room.InvokeCommand("roll 2"));
+                room.InvokeCommand("/roll 2 3");
+                Assert.Equal(new[] { "2", "3" }, received);
+            }
+            finally { server.Stop(); }
+        }
+
+        sealed class Commands
+        {
+            public int Rolled;
+            [Command("roll", CommandContext.Client)] void Roll(int by) { Rolled += by; }
+            [Command("serve", CommandContext.Server)] void Serve() { Rolled = -1; }
+        }
+
+        [Fact]
+        public void GameEngineTicksReleasesAndRunsCommands()
+        {
+            var engine = new GameEngine(null, null, new GameClient(false, new ConsoleLogger()));
+            engine.EntityTable.RegisterEntityTemplate(new Ball());
+            var ball = engine.Instantiate<Ball>(engine.EntityTable.FindBySpawnID(0));
+            var other = engine.Instantiate<Ball>(engine.EntityTable.FindBySpawnID(0));
+            ball.NetworkID = new NetworkEntityID(5);
+            other.Destroy();
+            engine.Tick(0.5f);
+            Assert.Equal(new GameEntity[] { ball }, engine.Entities);
+            Assert.Same(ball, engine.FindByID<Ball>(new NetworkEntityID(5)));
+            Assert.Equal(0.5, engine.NetworkTime);
+
+            var commands = new Commands();
+            engine.BindCommands(commands);
+            engine.ExecuteCommand("/roll 3");
+            engine.ExecuteCommand("roll", new List<string> { "x" });
+            engine.ExecuteCommand("/serve");
+            Assert.Equal(3, commands.Rolled);
+        }
+
+        [Fact]
+        public void EntityTableLoadsTypesFromManifest()
+        {
+            var table = new EntityTable();
+            table.LoadTypes("[\"{\\\"$type\\\":\\\"Neon.Example.Ball, SomeOtherAssembly\\\",\\\"Name\\\":\\\"ball\\\"}\"]");
+            Assert.Same(table.FindBySpawnID(0), table.FindByName("ball"));
+            Assert.IsType<Ball>(table.Instantiate(0));
+        }
+
+        [Fact]
+        public void TrafficMonitorsCountMessages()
+        {
+            var server = StartServer(out BallRoom room);
+            server.MonitorTraffic = true;
+            var client = Connect(server);
+            client.MonitorTraffic = true;
+            try
+            {
+                Func<string, bool> counted = name => NetworkMonitor.ActiveMonitors.Exists(m => m.Name == name && m.TotalMessagesPerSecond > 0);
+                Assert.True(WaitFor(() => counted("Server [Sent]") && counted("Server [Received]") && counted("Client [Received]") && counted("Client [Sent]")));
+            }
+            finally { client.MonitorTraffic = false; server.MonitorTraffic = false; client.Disconnect(); server.Stop(); }
+        }
+
+        [Fact]
+        public void DataReaderReadsBackEdgeValues()
+        {
+            var writer = DataWriter.Get();
+            writer.WriteVarInt32(-70000);
+            writer.WriteVarInt16(short.MinValue);
+            writer.WriteInt32Delta(10, 10, true);
+            writer.WriteInt32Delta(10, 3);
+            writer.WriteString("");
+            writer.WriteBool(true);
+            writer.WriteBytes(new byte[] { 1, 2, 3 }, 3);
+            writer.WriteDouble(-0.1);
+            writer.WriteSingle(-511f, 1f);
+            writer.Flush();
+
+            var reader = DataReader.Get(writer.BaseWriter.InternalBuffer);
+            Assert.Equal(-70000, reader.ReadVarInt32());
+            Assert.Equal(short.MinValue, reader.ReadVarInt16());
+            Assert.Equal(10, reader.ReadInt32Delta(10, true));
+            Assert.Equal(3, reader.ReadInt32Delta(10));
+            Assert.Equal("", reader.ReadString());
+            Assert.True(reader.ReadBool());
+            var bytes = new byte[3];
+            reader.ReadBytes(bytes, 3);
+            Assert.Equal(new byte[] { 1, 2, 3 }, bytes);
+            Assert.Equal(-0.1, reader.ReadDouble());
+            Assert.Equal(-511f, reader.ReadSingle(1f), 0);
+            Assert.Throws<EndOfStreamException>(() => reader.ReadBits(32));
+        }
+    }
+}
