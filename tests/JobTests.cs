@@ -108,6 +108,34 @@ namespace Neon.Tests
         }
 
         [Fact]
+        public void SuspendedClientThatLeftIsNotRegisteredButApprovedOneDisconnects()
+        {
+            var server = StartServer(out BallRoom room);
+            ServerClientApproval held = null;
+            var connected = new List<IServerClient>();
+            IServerClient disconnected = null;
+            server.OnApproveClient += approval => { if (held == null) { approval.Suspend(); held = approval; } };
+            server.OnClientConnected += c => connected.Add(c);
+            server.OnClientDisconnected += c => disconnected = c;
+            var suspended = Connect(server);
+            try
+            {
+                Assert.True(WaitFor(() => held != null));
+                suspended.Disconnect();
+                Thread.Sleep(500);
+                held.Approve();
+                Assert.False(WaitFor(() => connected.Count > 0, 1), "a client that left was registered");
+                Assert.Empty(server.RemoteClients);
+
+                var approved = Connect(server);
+                Assert.True(WaitFor(() => connected.Count == 1));
+                approved.Disconnect();
+                Assert.True(WaitFor(() => disconnected == connected[0] && server.RemoteClients.Count == 0));
+            }
+            finally { server.Stop(); }
+        }
+
+        [Fact]
         public void RecordedSnapshotsLoadBack()
         {
             string file = Path.GetTempFileName();

@@ -476,21 +476,21 @@ namespace Neon.Core.Server
             if (remoteClient == null) return;
 
             // Callback is executed from NetcodeIO thread
-            // Get the client from the internal array
-            IServerClient client = _remoteClients[remoteClient.ClientIndex];
-            if (client == null) return;
-
             // Remove it from the pending approvals and remote clients list if it's there.
             lock (_pendingApprovals)
                 for (int i = 0; i < _pendingApprovals.Count; i++)
                 {
-                    if (_pendingApprovals[i].Client == client)
+                    if (_pendingApprovals[i]._clientSlot == remoteClient.ClientIndex)
                     {
                         _pendingApprovals.RemoveAt(i);
                         break;
                     }
                 }
-            
+
+            // Get the client from the internal array
+            IServerClient client = _remoteClients[remoteClient.ClientIndex];
+            if (client == null) return;
+
             // Remove client from any present rooms
             if (client.Room != null)
             {
