@@ -77,6 +77,32 @@ namespace Neon.Tests
         }
 
         [Fact]
+        public void ClientMovedToAnotherRoomReceivesThatRoomsStates()
+        {
+            var server = StartServer(out BallRoom first);
+            var second = server.AddRoom<BallRoom>(30);
+            second.Ball.X = 100f;
+            second.Start();
+            var client = Connect(server);
+            bool left = false;
+            Ball ball = null;
+            client.OnPostEntitySpawned += e => ball = (Ball)e;
+            client.OnLeftRoom += () => left = true;
+            try
+            {
+                Assert.True(WaitFor(() => ball != null));
+                first.RemoveClient(server.RemoteClients[0]);
+                Assert.True(WaitFor(() => left));
+                second.AddClient(server.RemoteClients[0]);
+                Assert.True(WaitFor(() => ball.X > 100.5f), "the second room sends no updates");
+                // The states the second room sends hold its own ball alone.
+                WorldSnapshot sent = server.RemoteClients[0].LastAckedSnapshot;
+                Assert.All(sent.States, s => Assert.InRange(((BallState)s._state).X, 100f, second.Ball.X));
+            }
+            finally { client.Disconnect(); server.Stop(); }
+        }
+
+        [Fact]
         public void PingMeasuresRoundTripOnBothSides()
         {
             var server = StartServer(out BallRoom room);

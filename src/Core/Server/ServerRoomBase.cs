@@ -896,6 +896,13 @@ namespace Neon.Core.Server
         {
             this._clients.Remove(client);
 
+            // Take this room's entities out of the client's update queue
+            int entityCount = this._networkedEntities._list.Count;
+            for (int i = 0; i < entityCount; i++)
+            {
+                client.RemoveEntityFromQueue(this._networkedEntities[i]);
+            }
+
             this.OnClientLeft(client);
 
             // Send disconnect message
