@@ -219,6 +219,61 @@ namespace Neon.Tests
             finally { server.Stop(); }
         }
 
+        public sealed class RestoreRoom : ServerRoomBase
+        {
+            public string Before, Restored;
+            int _ticks;
+
+            Ball Find(uint id) { return (Ball)FindByNetworkID(new NetworkEntityID(id)); }
+
+            string Holding()
+            {
+                var held = new List<string>();
+                for (uint id = 1; id <= 5; id++)
+                    if (Find(id) != null) held.Add(id + ":" + Find(id).X);
+                return string.Join(" ", held);
+            }
+
+            public override void OnRoomStarted()
+            {
+                for (int i = 0; i < 3; i++)
+                    Spawn(Server.EntityTable.Instantiate<Ball>(0));
+            }
+
+            public override void OnTick(float dt)
+            {
+                if (++_ticks == 5) Despawn(Find(2));
+                if (_ticks == 8) Spawn(Server.EntityTable.Instantiate<Ball>(0));
+                if (_ticks >= 12 && Before == null && Clients.Count > 0)
+                {
+                    // Entity 2 was despawned and entity 4 spawned inside the rewound window.
+                    Before = Holding();
+                    RestoreState(RewindState(_ticks - 3));
+                    Restored = Holding();
+                }
+                for (uint id = 1; id <= 5; id++)
+                    if (Find(id) != null) Find(id).X += id;
+            }
+        }
+
+        [Fact]
+        public void RoomRestoreAfterRewindReturnsToThePresent()
+        {
+            var server = StartServer(out RestoreRoom room);
+            var client = Connect(server);
+            var held = new SortedSet<uint>();
+            client.OnPostEntitySpawned += e => held.Add(e.NetworkID.Value);
+            client.OnEntityDespawned += e => held.Remove(e.NetworkID.Value);
+            try
+            {
+                Assert.True(WaitFor(() => room.Restored != null));
+                Assert.Equal(room.Before, room.Restored);
+                Thread.Sleep(500);
+                Assert.Equal(new uint[] { 1, 3, 4 }, held);
+            }
+            finally { client.Disconnect(); server.Stop(); }
+        }
+
         [Fact]
         public void RoomCommandsAreLexedAndDispatched()
         {

@@ -443,15 +443,16 @@ namespace Neon.Core.Server
             }
             else
             {
-                // Generate snapshot diff between last state and restore state and restore entity states accordingly
+                // Generate snapshot diff between current state and restore state and restore entity states accordingly
                 // Despawn entities that don't exist in snapshot but exist now
                 // Spawn entities that don't exist now but exist in snapshot
                 this._tempCreateList.Clear();
                 this._tempDestroyList.Clear();
 
-                WorldSnapshot current = this._snapshotFrameBuffer.FindRelative(0);
+                WorldSnapshot current = this.GenerateSnapshot(null, this._nextSnapshotSequence, false, false);
                 snapshot.GetCreatedEntities(current, this._tempCreateList);
                 snapshot.GetDestroyedEntities(current, this._tempDestroyList);
+                current.Dispose();
 
                 int diffCount = this._tempDestroyList.Count;
                 for (int i = 0; i < diffCount; i++)
