@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using NetcodeIO.NET;
@@ -13,6 +14,7 @@ using Neon.Core.IO;
 using Neon.Core.Server;
 using Neon.Core.Server.CommandSystem;
 using Neon.Core.Snapshot;
+using Neon.Core.Utils;
 using Neon.Debug;
 using Neon.Example;
 using Xunit;
@@ -180,6 +182,29 @@ namespace Neon.Tests
             WorldSnapshot last = buffer.FindRelative(0);
             Assert.Single(last.EntityList);
             Assert.True(((BallState)last.States[0]._state).X > ((BallState)buffer.FindRelative(buffer.SnapshotCount - 1).States[0]._state).X);
+        }
+
+        [Fact]
+        public void CapturedMessageIsCopiedIntoEachBuffer()
+        {
+            var stream = new MemoryStream();
+            var recording = new SerializableSnapshotBuffer(stream, 2);
+            var plain = new SnapshotBuffer(8);
+            var buffers = new SnapshotBufferContainer(new ISnapshotBuffer[] { plain, recording });
+            buffers.AddSnapshot(WorldSnapshot.Get((ushort)1));
+            var message = ByteBuffer.Get(new byte[] { 1, 2, 3 }, 3);
+            buffers.CaptureMessage(message, 0.5);
+            message.Dispose();
+            buffers.AddSnapshot(WorldSnapshot.Get((ushort)2)); // the recording buffer flushes its group here
+            recording.Close();
+
+            var loaded = new SerializableSnapshotBuffer();
+            loaded.Load(new MemoryStream(stream.ToArray()), new EntityTable());
+            foreach (var captured in new[] { plain.FindRelative(1).CapturedMessages[0], loaded.FindRelative(1).CapturedMessages[0] })
+            {
+                Assert.Equal(0.5, captured.Timestamp);
+                Assert.Equal(new byte[] { 1, 2, 3 }, captured.Message.InternalBuffer.Take(captured.Message.Length));
+            }
         }
 
         public sealed class RewindRoom : ServerRoomBase

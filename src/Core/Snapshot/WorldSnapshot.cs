@@ -132,7 +132,7 @@ namespace Neon.Core.Snapshot
         public void CaptureMessage(ByteBuffer message, double timestamp)
         {
             CapturedMessage capture = new CapturedMessage();
-            capture.Message = message;
+            capture.Message = ByteBuffer.Get(message.InternalBuffer, message.Length);
             capture.Timestamp = timestamp;
             _capturedMessages.Add(capture);
         }
