@@ -237,7 +237,7 @@ namespace Neon.Tests
             var server = StartServer(out RewindRoom room);
             try
             {
-                Assert.True(WaitFor(() => room.Before > 0));
+                Assert.True(WaitFor(() => room.Rewound > 0));
                 // The newest snapshot is the previous tick's, so ten back is eleven ticks before now.
                 Assert.Equal(room.Before - 11, room.Rewound);
             }
