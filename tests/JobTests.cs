@@ -95,6 +95,7 @@ namespace Neon.Tests
                 Assert.True(WaitFor(() => ball != null));
                 first.RemoveClient(server.RemoteClients[0]);
                 Assert.True(WaitFor(() => left));
+                Assert.Null(server.RemoteClients[0].LastAckedSnapshot); // no base for the next room's deltas
                 second.AddClient(server.RemoteClients[0]);
                 Assert.True(WaitFor(() => ball.X > 100.5f), "the second room sends no updates");
                 // The states the second room sends hold its own ball alone.

@@ -34,6 +34,7 @@ namespace Neon.Core.Server
         /// </summary>
         /// <param name="snapshot"></param>
         void AddSnapshot(WorldSnapshot snapshot);
+        void ClearSnapshots();
 
         void PushEntityOntoQueue(INetworkedEntity entity, bool startsAtTop);
         void RemoveEntityFromQueue(INetworkedEntity entity);

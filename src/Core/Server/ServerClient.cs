@@ -153,6 +153,11 @@ namespace Neon.Core.Server
             _snapshotBuffer.AddSnapshot(snapshot);
         }
 
+        public void ClearSnapshots()
+        {
+            _snapshotBuffer.Clear();
+        }
+
         public void PushEntityOntoQueue(INetworkedEntity entity, bool startsAtTop)
         {
             if (startsAtTop)

@@ -906,6 +906,9 @@ namespace Neon.Core.Server
 
             this.OnClientLeft(client);
 
+            // Drop the snapshots this room sent, so the next room does not delta against them
+            client.ClearSnapshots();
+
             // Send disconnect message
             DataWriter writer = this._parentServer.BeginMessage((ushort)BuiltinMessageTypes.ClientLeftRoom);
             this._parentServer.EndMessage(client, writer, QoSChannel.Reliable);
