@@ -327,6 +327,13 @@ namespace Neon.Tests
             [Command("serve", CommandContext.Server)] void Serve() { Rolled = -1; }
         }
 
+        sealed class Ghost : GameEntity<Ghost, BallState>, IRewindableEntity
+        {
+            public bool WasDisabled { get; set; }
+            public bool Rewind(double toTime) { return false; }
+            public void Restore() { }
+        }
+
         [Fact]
         public void GameEngineTicksReleasesAndRunsCommands()
         {
@@ -347,6 +354,17 @@ namespace Neon.Tests
             engine.ExecuteCommand("roll", new List<string> { "x" });
             engine.ExecuteCommand("/serve");
             Assert.Equal(3, commands.Rolled);
+
+            // Rewinding to before an entity existed disables it, and Restore enables only those it disabled.
+            var hidden = new Ghost();
+            var shown = new Ghost();
+            engine.Register(hidden, false);
+            engine.Register(shown);
+            engine.Rewind(0);
+            Assert.False(shown.Enabled);
+            engine.Restore();
+            Assert.False(hidden.Enabled);
+            Assert.True(shown.Enabled);
         }
 
         [Fact]

@@ -163,9 +163,10 @@ namespace Neon.Core.GameEngine
                     //when rewound to a point in time before this entity existed, it then returns false, and we disable it.
                     if (rewindable.Rewind(toTime) == false)
                     {
-                        // The flag lets Restore re-enable the entities turned off here. An entity
-                        // disabled before Rewind whose Rewind returns true stays disabled.
-                        rewindable.WasDisabled = true;
+                        // The flag lets Restore re-enable the entities turned off here, so it is
+                        // set only for those that were enabled. An entity disabled before Rewind
+                        // stays disabled.
+                        rewindable.WasDisabled = entity.Enabled;
                         entity.Enabled = false;
                     }
                     continue;
