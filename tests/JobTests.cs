@@ -191,17 +191,21 @@ namespace Neon.Tests
             var stream = new MemoryStream();
             var recording = new SerializableSnapshotBuffer(stream, 2);
             var plain = new SnapshotBuffer(8);
-            var buffers = new SnapshotBufferContainer(new ISnapshotBuffer[] { plain, recording });
+            var other = new SnapshotBuffer(8);
+            var buffers = new SnapshotBufferContainer(new ISnapshotBuffer[] { plain, other, recording });
             buffers.AddSnapshot(WorldSnapshot.Get((ushort)1));
             var message = ByteBuffer.Get(new byte[] { 1, 2, 3 }, 3);
             buffers.CaptureMessage(message, 0.5);
             message.Dispose();
-            buffers.AddSnapshot(WorldSnapshot.Get((ushort)2)); // the recording buffer flushes its group here
+            buffers.AddSnapshot(WorldSnapshot.Get((ushort)2)); // fills the recording buffer's group
+            buffers.CaptureMessage(ByteBuffer.Get(new byte[] { 4 }, 1), 0.75);
             recording.Close();
 
             var loaded = new SerializableSnapshotBuffer();
             loaded.Load(new MemoryStream(stream.ToArray()), new EntityTable());
-            foreach (var captured in new[] { plain.FindRelative(1).CapturedMessages[0], loaded.FindRelative(1).CapturedMessages[0] })
+            Assert.Equal(0.75, Assert.Single(loaded.FindRelative(0).CapturedMessages).Timestamp);
+            // Each plain buffer holds its own snapshot, so each holds the message once.
+            foreach (var captured in new ISnapshotBuffer[] { plain, other, loaded }.Select(b => Assert.Single(b.FindRelative(1).CapturedMessages)))
             {
                 Assert.Equal(0.5, captured.Timestamp);
                 Assert.Equal(new byte[] { 1, 2, 3 }, captured.Message.InternalBuffer.Take(captured.Message.Length));

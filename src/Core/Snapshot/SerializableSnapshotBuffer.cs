@@ -249,12 +249,14 @@ using Neon.Core.Entities;
                 throw new System.InvalidOperationException("Cannot write to closed SerializableSnapshotBuffer");
             }
 
-            _snapshots.Add(new WorldSnapshot(snapshot));
-
+            // A full group is written when the next snapshot comes, so the messages captured
+            // for the newest one are still written with it.
             if (_snapshots.Count >= _maxBufferSize)
             {
                 Flush();
             }
+
+            _snapshots.Add(new WorldSnapshot(snapshot));
         }
 
         /// <summary>

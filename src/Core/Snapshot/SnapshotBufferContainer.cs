@@ -27,7 +27,8 @@ using Neon.Core.Utils;
 
         /// <summary>
         /// Adds the snapshot to every internal buffer. The memory 
-        /// management thereof is handled by each explicit buffer.
+        /// management thereof is handled by each explicit buffer, so
+        /// each buffer after the first gets its own copy.
         /// </summary>
         /// <param name="snapshot">
         /// The snapshot to add.
@@ -36,7 +37,7 @@ using Neon.Core.Utils;
         {
             for (int i = 0; i < _buffers.Length; i++)
             {
-                _buffers[i].AddSnapshot(snapshot);
+                _buffers[i].AddSnapshot(i == 0 ? snapshot : new WorldSnapshot(snapshot));
             }
         }
 
