@@ -183,6 +183,18 @@ namespace Neon.Tests
             WorldSnapshot last = buffer.FindRelative(0);
             Assert.Single(last.EntityList);
             Assert.True(((BallState)last.States[0]._state).X > ((BallState)buffer.FindRelative(buffer.SnapshotCount - 1).States[0]._state).X);
+
+            // A state whose entity was taken out of the list is not written, so the states after it still read back.
+            var snapshot = WorldSnapshot.Get((ushort)1);
+            foreach (uint id in new uint[] { 1, 2 })
+                snapshot.AddEntity(new Ball { NetworkID = new NetworkEntityID(id), X = id }, null, true, true);
+            snapshot.RemoveInfoByNetworkID(new NetworkEntityID(1));
+            var writer = DataWriter.Get();
+            snapshot.Serialize(writer);
+            writer.Flush();
+            var read = WorldSnapshot.Get();
+            read.Deserialize(DataReader.Get(writer.BaseWriter.InternalBuffer), table);
+            Assert.Equal(2f, ((BallState)Assert.Single(read.States)._state).X);
         }
 
         [Fact]

@@ -322,11 +322,21 @@ namespace Neon.Core.Snapshot
 
         public void SerializeState(IDataWriter writer)
         {
+            // A state whose entity is not in the list is left out: a reader can't tell its type,
+            // so it could not read past it.
             int numStates = _states._list.Count;
-            writer.WriteVarInt32(numStates);
+            int numListed = 0;
+            for (int i = 0; i < numStates; i++)
+            {
+                if (FindInfoByNetworkID(_states._list[i]._entityID).HasValue)
+                    numListed++;
+            }
+            writer.WriteVarInt32(numListed);
             for (int i = 0; i < numStates; i++)
             {
                 EntityState state = _states._list[i];
+                if (!FindInfoByNetworkID(state._entityID).HasValue)
+                    continue;
                 writer.WriteUInt32(state._entityID.Value);
                 state._state.Serialize(writer);
             }
