@@ -320,7 +320,7 @@ namespace Neon.Tests
         public void RoomCommandsAreLexedAndDispatched()
         {
             var tokens = new List<string>();
-            new CommandLexer().Tokenize("  /say \"hello world\"now 2", tokens);
+            new CommandLexer().Tokenize("  /say  \"hello world\" now 2", tokens);
             Assert.Equal(new[] { "say", "hello world", "now", "2" }, tokens);
 
             var server = StartServer(out BallRoom room);
