@@ -7,6 +7,7 @@ using Neon.Core.Utils;
 using Neon.Debug;
 using SBM.Logging;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading;
@@ -34,7 +35,7 @@ namespace Neon.Core.Server
 
         bool _monitorTraffic;
         NetworkMonitor _monitorIn, _monitorOut;
-        Dictionary<DataWriter, ushort> _tempActiveWriters = new Dictionary<DataWriter, ushort>();
+        IDictionary<DataWriter, ushort> _tempActiveWriters = new ConcurrentDictionary<DataWriter, ushort>();
 
         /// <summary>
         /// Invoked when a client wishes to connect to the server. Handle this event to specify whether the client is approved to connect.
@@ -417,6 +418,7 @@ namespace Neon.Core.Server
                 }
             }
 
+            lock (_clients)
             if (_clients._list.Count > 0)
             {
                 for (int i = 0; i < _clients._list.Count; i++)
