@@ -274,6 +274,10 @@ namespace Neon.Core.Server
             // Call room stopped event
             OnRoomStopped();
 
+            // The tick thread may still be adding snapshots, so the file is closed after it ends
+            if (this._tickThread != null && this._tickThread != Thread.CurrentThread)
+                this._tickThread.Join();
+
             if (this._savedSnapshots != null)
             {
                 this._savedSnapshots.Close();
@@ -433,6 +437,8 @@ namespace Neon.Core.Server
                     INetworkedEntity entity = this.Server.EntityTable.Instantiate(currentInfo._spawnID);
                     entity.NetworkID = currentInfo._entityID;
                     this._networkedEntities.Add(entity);
+
+                    entity.OnSpawn();
 
                     int clientCount = this._clients._list.Count;
                     for (int j = 0; j < clientCount; j++)
