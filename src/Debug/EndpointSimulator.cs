@@ -173,11 +173,13 @@ namespace Neon.Debug
 
 			lock (_pendingMessages)
 			{
+				// One time for both loops, so a message is removed only if it was sent
+				double now = DateTimeEx.GetTotalSeconds(DateTime.UtcNow);
 				if (_pendingMessages.Count > 0)
 				{
 					for (int i = 0; i < _pendingMessages.Count; i++)
 					{
-						if (isReady(_pendingMessages[i]))
+						if (isReady(_pendingMessages[i], now))
 						{
 							try
 							{
@@ -197,7 +199,7 @@ namespace Neon.Debug
 					
 					for (int i = _pendingMessages.Count - 1; i >= 0; i--)
 			       	{
-						if (isReady(_pendingMessages[i]))
+						if (isReady(_pendingMessages[i], now))
 						{
 							_pendingMessages.RemoveAt(i);
 						}
@@ -239,9 +241,9 @@ namespace Neon.Debug
 			}
 		}
 
-		bool isReady(pendingMessage message)
+		bool isReady(pendingMessage message, double now)
 		{
-			return DateTimeEx.GetTotalSeconds(DateTime.UtcNow) >= message.scheduleTime;
+			return now >= message.scheduleTime;
 		}
 
 		struct pendingMessage
