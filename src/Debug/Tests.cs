@@ -1593,7 +1593,7 @@ namespace Neon.Debug
                 while (numDequeued++ < 20 && queue.Dequeue(out int elementIdx))
                 {
                     elementSelected[elementIdx] = true;
-                    queue.Enqueue(elementIdx, elementPriorities[tick], false);
+                    queue.Enqueue(elementIdx, elementPriorities[elementIdx], false);
                 }
                 queue.UpdateQueue();
                 numDequeued = 0;
