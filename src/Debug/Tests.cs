@@ -293,7 +293,7 @@ namespace Neon.Debug
                 server.Start();
                 _servers.Add(server);
                 var serverReceivedMessages = 0;
-                server.AddMessageListener(8, (sender, reader) =>
+                server.AddMessageListener(TEST_MESSAGE_TYPE_0, (sender, reader) =>
                 {
                     Console.WriteLine("Server got message");
                     serverReceivedMessages++;
@@ -320,7 +320,7 @@ namespace Neon.Debug
                 };
                 _clients.Add(client);
                 var clientReceivedMessages = 0;
-                client.AddMessageListener(8, (reader) =>
+                client.AddMessageListener(TEST_MESSAGE_TYPE_0, (reader) =>
                 {
                     Console.WriteLine("Client got message");
                     clientReceivedMessages++;
@@ -339,7 +339,7 @@ namespace Neon.Debug
 
                 // Now send a bunch of gibberish and see what happens!
                 var testBytes = new byte[32];
-                var writer = client.BeginMessage(8);
+                var writer = client.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 32);
                 client.EndMessage(writer, QoSChannel.Reliable);
 
@@ -351,7 +351,7 @@ namespace Neon.Debug
                 Assert(serverReceivedMessages > 0, "Server did not receive message");
 
                 // Now try a server to client message
-                writer = server.BeginMessage(8);
+                writer = server.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 32);
                 server.EndMessage(server.RemoteClients[0], writer, QoSChannel.Reliable);
 
@@ -382,7 +382,7 @@ namespace Neon.Debug
                 server.Simulator.PacketLoss = 20;
                 _servers.Add(server);
                 var serverReceivedMessages = 0;
-                server.AddMessageListener(8, (sender, reader) =>
+                server.AddMessageListener(TEST_MESSAGE_TYPE_0, (sender, reader) =>
                 {
                     Console.WriteLine("Server got message");
                     serverReceivedMessages++;
@@ -411,7 +411,7 @@ namespace Neon.Debug
                     throw new Exception($"{message} ({status})");
                 };
                 var clientReceivedMessages = 0;
-                client.AddMessageListener(8, (reader) =>
+                client.AddMessageListener(TEST_MESSAGE_TYPE_0, (reader) =>
                 {
                     Console.WriteLine("Client got message");
                     clientReceivedMessages++;
@@ -430,7 +430,7 @@ namespace Neon.Debug
 
                 // Now send a bunch of gibberish and see what happens!
                 var testBytes = new byte[32];
-                var writer = client.BeginMessage(8);
+                var writer = client.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 32);
                 client.EndMessage(writer, QoSChannel.Reliable);
 
@@ -442,7 +442,7 @@ namespace Neon.Debug
                 Assert(serverReceivedMessages > 0, "Server did not receive message");
 
                 // Now try a server to client message
-                writer = server.BeginMessage(8);
+                writer = server.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 32);
                 server.EndMessage(server.RemoteClients[0], writer, QoSChannel.Reliable);
 
@@ -473,7 +473,7 @@ namespace Neon.Debug
                 server.Simulator.PingJitter = 200;
                 _servers.Add(server);
                 var serverReceivedMessages = 0;
-                server.AddMessageListener(8, (sender, reader) =>
+                server.AddMessageListener(TEST_MESSAGE_TYPE_0, (sender, reader) =>
                 {
                     Console.WriteLine("Server got message");
                     serverReceivedMessages++;
@@ -503,7 +503,7 @@ namespace Neon.Debug
                     throw new Exception($"{message} ({status})");
                 };
                 var clientReceivedMessages = 0;
-                client.AddMessageListener(8, (reader) =>
+                client.AddMessageListener(TEST_MESSAGE_TYPE_0, (reader) =>
                 {
                     Console.WriteLine("Client got message");
                     clientReceivedMessages++;
@@ -522,7 +522,7 @@ namespace Neon.Debug
 
                 // Now send a bunch of gibberish and see what happens!
                 var testBytes = new byte[32];
-                var writer = client.BeginMessage(8);
+                var writer = client.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 32);
                 client.EndMessage(writer, QoSChannel.Reliable);
 
@@ -534,7 +534,7 @@ namespace Neon.Debug
                 Assert(serverReceivedMessages > 0, "Server did not receive message");
 
                 // Now try a server to client message
-                writer = server.BeginMessage(8);
+                writer = server.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 32);
                 server.EndMessage(server.RemoteClients[0], writer, QoSChannel.Reliable);
 
@@ -567,7 +567,7 @@ namespace Neon.Debug
                 server.Simulator.PingJitter = 200;
                 _servers.Add(server);
                 var serverReceivedMessages = 0;
-                server.AddMessageListener(8, (sender, reader) =>
+                server.AddMessageListener(TEST_MESSAGE_TYPE_0, (sender, reader) =>
                 {
                     Console.WriteLine("Server got message");
                     serverReceivedMessages++;
@@ -599,7 +599,7 @@ namespace Neon.Debug
                     throw new Exception($"{message} ({status})");
                 };
                 var clientReceivedMessages = 0;
-                client.AddMessageListener(8, (reader) =>
+                client.AddMessageListener(TEST_MESSAGE_TYPE_0, (reader) =>
                 {
                     Console.WriteLine("Client got message");
                     clientReceivedMessages++;
@@ -618,7 +618,7 @@ namespace Neon.Debug
 
                 // Now send a bunch of gibberish and see what happens!
                 var testBytes = new byte[32];
-                var writer = client.BeginMessage(8);
+                var writer = client.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 32);
                 client.EndMessage(writer, QoSChannel.Reliable);
 
@@ -630,7 +630,7 @@ namespace Neon.Debug
                 Assert(serverReceivedMessages > 0, "Server did not receive message");
 
                 // Now try a server to client message
-                writer = server.BeginMessage(8);
+                writer = server.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 32);
                 server.EndMessage(server.RemoteClients[0], writer, QoSChannel.Reliable);
 
@@ -659,7 +659,7 @@ namespace Neon.Debug
                 _servers.Add(server);
                 var serverReceivedMessages = 0;
                 byte[] serverReceivedBytes = null;
-                server.AddMessageListener(8, (sender, reader) =>
+                server.AddMessageListener(TEST_MESSAGE_TYPE_0, (sender, reader) =>
                 {
                     serverReceivedBytes = new byte[4096];
                     reader.ReadBytes(serverReceivedBytes, 4096);
@@ -687,7 +687,7 @@ namespace Neon.Debug
                 };
                 _clients.Add(client);
                 var clientReceivedMessages = 0;
-                client.AddMessageListener(8, (reader) =>
+                client.AddMessageListener(TEST_MESSAGE_TYPE_0, (reader) =>
                 {
                     Console.WriteLine("Client got message");
                     clientReceivedMessages++;
@@ -707,7 +707,7 @@ namespace Neon.Debug
                 // Now send a bunch of gibberish and see what happens!
                 var testBytes = new byte[4096];
                 KeyUtils.GenerateKey(testBytes);
-                var writer = client.BeginMessage(8);
+                var writer = client.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 4096);
                 client.EndMessage(writer, QoSChannel.Reliable);
 
@@ -742,7 +742,7 @@ namespace Neon.Debug
                 _servers.Add(server);
                 var serverReceivedMessages = 0;
                 byte[] serverReceivedBytes = null;
-                server.AddMessageListener(8, (sender, reader) =>
+                server.AddMessageListener(TEST_MESSAGE_TYPE_0, (sender, reader) =>
                 {
                     serverReceivedBytes = new byte[4096];
                     reader.ReadBytes(serverReceivedBytes, 4096);
@@ -772,7 +772,7 @@ namespace Neon.Debug
                 client.Simulator.PacketLoss = 20;
                 _clients.Add(client);
                 var clientReceivedMessages = 0;
-                client.AddMessageListener(8, (reader) =>
+                client.AddMessageListener(TEST_MESSAGE_TYPE_0, (reader) =>
                 {
                     Console.WriteLine("Client got message");
                     clientReceivedMessages++;
@@ -792,7 +792,7 @@ namespace Neon.Debug
                 // Now send a bunch of gibberish and see what happens!
                 var testBytes = new byte[4096];
                 KeyUtils.GenerateKey(testBytes);
-                var writer = client.BeginMessage(8);
+                var writer = client.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 4096);
                 client.EndMessage(writer, QoSChannel.Reliable);
 
@@ -827,7 +827,7 @@ namespace Neon.Debug
                 _servers.Add(server);
                 var serverReceivedMessages = 0;
                 byte[] serverReceivedBytes = null;
-                server.AddMessageListener(8, (sender, reader) =>
+                server.AddMessageListener(TEST_MESSAGE_TYPE_0, (sender, reader) =>
                 {
                     serverReceivedBytes = new byte[4096];
                     reader.ReadBytes(serverReceivedBytes, 4096);
@@ -858,7 +858,7 @@ namespace Neon.Debug
                 client.Simulator.PingJitter = 200;
                 _clients.Add(client);
                 var clientReceivedMessages = 0;
-                client.AddMessageListener(8, (reader) =>
+                client.AddMessageListener(TEST_MESSAGE_TYPE_0, (reader) =>
                 {
                     Console.WriteLine("Client got message");
                     clientReceivedMessages++;
@@ -878,7 +878,7 @@ namespace Neon.Debug
                 // Now send a bunch of gibberish and see what happens!
                 var testBytes = new byte[4096];
                 KeyUtils.GenerateKey(testBytes);
-                var writer = client.BeginMessage(8);
+                var writer = client.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 4096);
                 client.EndMessage(writer, QoSChannel.Reliable);
 
@@ -914,7 +914,7 @@ namespace Neon.Debug
                 _servers.Add(server);
                 var serverReceivedMessages = 0;
                 byte[] serverReceivedBytes = null;
-                server.AddMessageListener(8, (sender, reader) =>
+                server.AddMessageListener(TEST_MESSAGE_TYPE_0, (sender, reader) =>
                 {
                     serverReceivedBytes = new byte[4096];
                     reader.ReadBytes(serverReceivedBytes, 4096);
@@ -947,7 +947,7 @@ namespace Neon.Debug
                 client.Simulator.PingJitter = 200;
                 _clients.Add(client);
                 var clientReceivedMessages = 0;
-                client.AddMessageListener(8, (reader) =>
+                client.AddMessageListener(TEST_MESSAGE_TYPE_0, (reader) =>
                 {
                     Console.WriteLine("Client got message");
                     clientReceivedMessages++;
@@ -967,7 +967,7 @@ namespace Neon.Debug
                 // Now send a bunch of gibberish and see what happens!
                 var testBytes = new byte[4096];
                 KeyUtils.GenerateKey(testBytes);
-                var writer = client.BeginMessage(8);
+                var writer = client.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteBytes(testBytes, 4096);
                 client.EndMessage(writer, QoSChannel.Reliable);
 
@@ -1000,7 +1000,7 @@ namespace Neon.Debug
             server.Start();
             var serverReceivedMessages = 0;
             var serverReceivedNumberList = new List<byte>();
-            server.AddMessageListener(8, (sender, reader) =>
+            server.AddMessageListener(TEST_MESSAGE_TYPE_0, (sender, reader) =>
             {
                 var num = reader.ReadByte();
                 Console.WriteLine("Server got message " + num);
@@ -1035,7 +1035,7 @@ namespace Neon.Debug
             };
             var clientReceivedMessages = 0;
             var clientReceivedNumberList = new List<byte>();
-            client.AddMessageListener(8, (reader) =>
+            client.AddMessageListener(TEST_MESSAGE_TYPE_0, (reader) =>
             {
                 var num = reader.ReadByte();
                 Console.WriteLine("Client got message " + num);
@@ -1057,7 +1057,7 @@ namespace Neon.Debug
             // Now send a bunch of gibberish and see what happens!
             for (int i = 0; i < numMessages; i++)
             {
-                var writer = client.BeginMessage(8);
+                var writer = client.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteByte((byte)i);
                 client.EndMessage(writer, QoSChannel.Unreliable);
             }
@@ -1073,7 +1073,7 @@ namespace Neon.Debug
             // Now try a server to client message
             for (int i = 0; i < numMessages; i++)
             {
-                var writer = server.BeginMessage(8);
+                var writer = server.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteByte((byte)i);
                 server.EndMessage(server.RemoteClients[0], writer, QoSChannel.Unreliable);
             }
@@ -1298,13 +1298,13 @@ namespace Neon.Debug
                 _servers.Add(server);
                 var serverReceivedMessages0 = 0;
                 var serverReceivedMessages1 = 0;
-                server.AddMessageListener(8, (sender, reader) =>
+                server.AddMessageListener(TEST_MESSAGE_TYPE_0, (sender, reader) =>
                 {
                     Console.WriteLine("Server got message 0!");
                     Assert(reader.ReadString() == "Hello!", "");
                     serverReceivedMessages0++;
                 });
-                server.AddMessageListener(9, (sender, reader) =>
+                server.AddMessageListener(TEST_MESSAGE_TYPE_1, (sender, reader) =>
                 {
                     Console.WriteLine("Server got message 1!");
                     Assert(reader.ReadString() == "Hello!", "");
@@ -1332,13 +1332,13 @@ namespace Neon.Debug
                 };
                 var clientReceivedMessages0 = 0;
                 var clientReceivedMessages1 = 0;
-                client.AddMessageListener(8, (reader) =>
+                client.AddMessageListener(TEST_MESSAGE_TYPE_0, (reader) =>
                 {
                     Console.WriteLine("Client got message 0!");
                     Assert(reader.ReadString() == "Hello, back!", "");
                     clientReceivedMessages0++;
                 });
-                client.AddMessageListener(9, (reader) =>
+                client.AddMessageListener(TEST_MESSAGE_TYPE_1, (reader) =>
                 {
                     Console.WriteLine("Client got message 1!");
                     Assert(reader.ReadString() == "Hello, back!", "");
@@ -1356,7 +1356,7 @@ namespace Neon.Debug
                 Assert(server.RemoteClients.Count == 1, "Server client collection incorrect");
 
                 // Still send a message, but this time to server to client
-                var writer = server.BeginMessage(8);
+                var writer = server.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteString("Hello, back!");
                 server.EndMessage(writer, QoSChannel.Reliable);
 
@@ -1371,7 +1371,7 @@ namespace Neon.Debug
                 // Start over at 0, but for message 1 this time!
                 clientReceivedMessages0 = 0;
                 clientReceivedMessages1 = 0;
-                writer = server.BeginMessage(9);
+                writer = server.BeginMessage(TEST_MESSAGE_TYPE_1);
                 writer.WriteString("Hello, back!");
                 server.EndMessage(writer, QoSChannel.Reliable);
 
@@ -1385,7 +1385,7 @@ namespace Neon.Debug
                 
                 
                 // Notice that we're fully starting over here, for messages clientSide...
-                writer = client.BeginMessage(8);
+                writer = client.BeginMessage(TEST_MESSAGE_TYPE_0);
                 writer.WriteString("Hello!");
                 client.EndMessage(writer, QoSChannel.Reliable);
 
@@ -1399,7 +1399,7 @@ namespace Neon.Debug
                 // And then again, by starting over at 0 message ID!
                 serverReceivedMessages0 = 0;
                 serverReceivedMessages1 = 0;
-                writer = client.BeginMessage(9);
+                writer = client.BeginMessage(TEST_MESSAGE_TYPE_1);
                 writer.WriteString("Hello!");
                 client.EndMessage( writer, QoSChannel.Reliable);
 
@@ -1446,7 +1446,7 @@ namespace Neon.Debug
                 // we could theoretically use that to prevent hijacking or otherwise, or even 
                 // generate UserData to uniquely identify a client... but for now, unique clientIDs.
                 var clientIndex = i;
-                client.AddMessageListener(8, (reader) =>
+                client.AddMessageListener(TEST_MESSAGE_TYPE_0, (reader) =>
                 {
                     clientMessageReceivedCounts[clientIndex]++;
                 });
@@ -1475,7 +1475,7 @@ namespace Neon.Debug
             Assert(server.RemoteClients.Count == clients.Length, "Server client collection incorrect");
 
             // Now send a bunch of gibberish and see what happens!
-            var writer = server.BeginMessage(8);
+            var writer = server.BeginMessage(TEST_MESSAGE_TYPE_0);
             // Broadcast
             server.EndMessage(writer, QoSChannel.Reliable);
 
@@ -1489,7 +1489,7 @@ namespace Neon.Debug
             // Clear
             Array.Clear(clientMessageReceivedCounts, 0, clientMessageReceivedCounts.Length);
             // Now send to a single client
-            writer = server.BeginMessage(8);
+            writer = server.BeginMessage(TEST_MESSAGE_TYPE_0);
             server.EndMessage(server.RemoteClients[0], writer, QoSChannel.Reliable);
 
             // Wait until server gets our message.
@@ -1506,7 +1506,7 @@ namespace Neon.Debug
             var targets = new List<IServerClient>();
             targets.Add(server.RemoteClients[0]);
             targets.Add(server.RemoteClients[3]);
-            writer = server.BeginMessage(8);
+            writer = server.BeginMessage(TEST_MESSAGE_TYPE_0);
             server.EndMessage(targets, writer, QoSChannel.Reliable);
 
             // Wait until server gets our message.
