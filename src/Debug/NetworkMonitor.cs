@@ -204,7 +204,7 @@ namespace Neon.Debug
 					{
 						MessageStats existingStats = _tempAveragePerSecond[key];
 						existingStats._byteTotal += _frameData[key].Bytes;
-						existingStats._byteAvg = ((float) existingStats._byteAvg + _frameData[key].Bytes) * 0.5f;
+						existingStats._byteAvg = (existingStats._byteAvg + _frameData[key].Bytes) * 0.5f;
 						existingStats._msgCount += _frameData[key].MsgCount;
 						_tempAveragePerSecond[key] = existingStats;
 					}

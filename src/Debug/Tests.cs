@@ -1193,7 +1193,7 @@ namespace Neon.Debug
             measurer.WriteSingle(110.95f, 0.01f);
             measurer.WriteSingle(-85.5f, -90f, 90f, 0.01f);
             measurer.Flush();
-            Assert((long)measurer.Position == writer.BaseWriter.BufferLength, "DataWriteMeasurer measured incorrectly. Measured: " + measurer.Position + ", actual: " + writer.BaseWriter.BufferLength);
+            Assert(measurer.Position == writer.BaseWriter.BufferLength, "DataWriteMeasurer measured incorrectly. Measured: " + measurer.Position + ", actual: " + writer.BaseWriter.BufferLength);
             yield return null;
         }
 

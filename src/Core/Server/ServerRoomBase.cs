@@ -219,7 +219,7 @@ namespace Neon.Core.Server
             this._snapshotRate = 15;
 
             this._nextEntityID = NetworkEntityID.Default;
-            this._nextSnapshotSequence = (SequenceNumber)(ushort)0;
+            this._nextSnapshotSequence = 0;
 
             this._cmdLexer = new CommandLexer();
             this._cmdHandlers = new ListTable<string, ServerRoomCommandHandler>();
