@@ -164,15 +164,15 @@ namespace Neon.Core.IO
             // Each pass counts one 8-bit group: a continuation flag plus 7 payload bits. The test
             // uses the value before shifting, so 100 takes 8 bits, 127 takes 16, and 300 takes 16
             // (300 shifts to 2, which stops). The do-while makes 0 cost 8 bits.
-            uint loopCount = 0;
+            uint hasMore = 0;
 
             do
             {
-                loopCount = value < 127 ? 0u : 1u;
+                hasMore = value < 127 ? 0u : 1u;
                 WriteBits(1);
                 WriteBits(7);
                 value >>= 7;
-            } while (loopCount > 0);
+            } while (hasMore > 0);
         }
 
         /// <summary>
@@ -310,15 +310,15 @@ namespace Neon.Core.IO
 
         public void WriteVarUInt32(uint value)
         {
-            uint loopCount = 0;
+            uint hasMore = 0;
 
             do
             {
-                loopCount = value < 127 ? 0u : 1u;
+                hasMore = value < 127 ? 0u : 1u;
                 WriteBits(1);
                 WriteBits(7);
                 value >>= 7;
-            } while (loopCount > 0);
+            } while (hasMore > 0);
         }
 
         public void WriteUInt16(ushort value, ushort min, ushort max)

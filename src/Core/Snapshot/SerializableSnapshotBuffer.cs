@@ -132,7 +132,7 @@ using Neon.Core.Entities;
             _stream = outStream;
             _writer = new BinaryWriter(_stream);
 
-            _maxBufferSize = maxFlushCount;
+            _maxFlushCount = maxFlushCount;
             _snapshots = new List<WorldSnapshot>(maxFlushCount);
         }
 
@@ -145,7 +145,7 @@ using Neon.Core.Entities;
             _stream = null;
             _writer = null;
 
-            _maxBufferSize = 0;
+            _maxFlushCount = 0;
             _snapshots = new List<WorldSnapshot>();
         }
 
@@ -251,7 +251,7 @@ using Neon.Core.Entities;
 
             // A full group is written when the next snapshot comes, so the messages captured
             // for the newest one are still written with it.
-            if (_snapshots.Count >= _maxBufferSize)
+            if (_snapshots.Count >= _maxFlushCount)
             {
                 Flush();
             }
@@ -340,7 +340,7 @@ using Neon.Core.Entities;
             _snapshots.Clear();
         }
 
-        int _maxBufferSize;
+        int _maxFlushCount;
         Stream _stream;
         BinaryWriter _writer;
         List<WorldSnapshot> _snapshots;

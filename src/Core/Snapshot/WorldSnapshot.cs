@@ -48,9 +48,9 @@ namespace Neon.Core.Snapshot
 
         public static WorldSnapshot Get(SequenceNumber sequence)
         {
-            WorldSnapshot get = ObjectPool<WorldSnapshot>.Get();
-            get._sequence = sequence;
-            return get;
+            WorldSnapshot snapshot = ObjectPool<WorldSnapshot>.Get();
+            snapshot._sequence = sequence;
+            return snapshot;
         }
 
         public SequenceNumber Sequence => _sequence;
@@ -109,13 +109,13 @@ namespace Neon.Core.Snapshot
 
         public void Reset()
         {
-            int numOtherStates = _states._list.Count;
-            for (int i = 0; i < numOtherStates; i++)
+            int count = _states._list.Count;
+            for (int i = 0; i < count; i++)
             {
                 _states[i]._state.Dispose();
             }
-            numOtherStates = _capturedMessages._list.Count;
-            for (int i = 0; i < numOtherStates; i++)
+            count = _capturedMessages._list.Count;
+            for (int i = 0; i < count; i++)
             {
                 _capturedMessages[i].Message.Dispose();
             }

@@ -118,12 +118,12 @@ namespace Neon.Core.Utils
                 return; // Top of queue, no where else to go
             }
 
-            QueueElement curMessage = _queue[queueIndex];
-            QueueElement parentMessage = _queue[queueIndex - 1];
-            if (curMessage._currentPriority < parentMessage._currentPriority)
+            QueueElement curElem = _queue[queueIndex];
+            QueueElement parentElem = _queue[queueIndex - 1];
+            if (curElem._currentPriority < parentElem._currentPriority)
             {
-                _queue[queueIndex - 1] = curMessage;
-                _queue[queueIndex] = parentMessage;
+                _queue[queueIndex - 1] = curElem;
+                _queue[queueIndex] = parentElem;
                 // Swap and move on down the chain
                 BubbleUp(queueIndex - 1);
             }
