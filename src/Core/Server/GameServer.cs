@@ -220,9 +220,9 @@ namespace Neon.Core.Server
         }
 
         /// <summary>
-        /// Adds a <see cref="GameRoom"/> instance to the <see cref="GameServer"/>
+        /// Adds an <see cref="IServerRoom"/> instance to the <see cref="GameServer"/>
         /// </summary>
-        /// <typeparam name="T">The type of <see cref="GameRoom"/> to instantiate.</typeparam>
+        /// <typeparam name="T">The type of <see cref="IServerRoom"/> to instantiate.</typeparam>
         /// <param name="tickrate">The tickrate of the room, in milliseconds. Must be greater than zero.</param>
         /// <param name="logger">The <see cref="ISBMLog"/> object to use for debug logging. Defaults to using the <see cref="GameServer"/>'s logger if null.</param>
         /// <param name="outputFile">The file the output room log (separate from the server log)</param>
@@ -241,7 +241,7 @@ namespace Neon.Core.Server
         }
 
         /// <summary>
-        /// Removes a <see cref="GameRoom"/> instance to the <see cref="GameServer"/>
+        /// Removes an <see cref="IServerRoom"/> instance to the <see cref="GameServer"/>
         /// </summary>
         /// <param name="room"></param>
         public void RemoveRoom(IServerRoom room)
@@ -555,7 +555,7 @@ namespace Neon.Core.Server
                     }
                 }
 
-                // Then allow the GameRoom to handle it
+                // Then allow the IServerRoom to handle it
                 if (sender.Room != null)
                 {
                     sender.Room.HandleMessage(sender, messageType, stream);

@@ -14,7 +14,7 @@ namespace Neon.Core.Server
 {
     /// <summary>
     /// A non-serialized instance of a remote client used internally by the server. Contains all server-relevant data, and is presented to the game
-    /// through custom impementations of GameRoom
+    /// through custom implementations of IServerRoom
     /// </summary>
     public sealed class ServerClient : IServerClient
     {
@@ -190,7 +190,7 @@ namespace Neon.Core.Server
 
         #endregion
 
-        #region Privat Methods
+        #region Private Methods
 
         void TransmitPacket(byte[] payload, int size)
         {
