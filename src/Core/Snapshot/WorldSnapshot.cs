@@ -97,13 +97,7 @@ namespace Neon.Core.Snapshot
             numOtherStates = other._capturedMessages._list.Count;
             for (int i = 0; i < numOtherStates; i++)
             {
-                CapturedMessage msg = new CapturedMessage();
-                msg.Timestamp = other._capturedMessages[i].Timestamp;
-                ByteBuffer cloneBuffer = ByteBuffer.Get();
-                cloneBuffer.SetSize(other._capturedMessages[i].Message.Length);
-                Buffer.BlockCopy(other._capturedMessages[i].Message.InternalBuffer, 0, cloneBuffer.InternalBuffer, 0, cloneBuffer.Length);
-                msg.Message = cloneBuffer;
-                _capturedMessages.Add(msg);
+                CaptureMessage(other._capturedMessages[i].Message, other._capturedMessages[i].Timestamp);
             }
         }
 
